@@ -62,9 +62,7 @@ namespace GaldaRex
             using (var hmac = new HMACSHA256(macKey))
             {
                 byte[] mac = hmac.ComputeHash(data, 0, data.Length - MacSize);
-                int difference = 0;
-                for (int i = 0; i < MacSize; i++) difference |= mac[i] ^ data[data.Length - MacSize + i];
-                if (difference != 0) throw new CryptographicException("Неверный пароль файла или файл повреждён.");
+                if (!SecurityStore.SameBytes(data.Skip(data.Length - MacSize).ToArray(), mac)) throw new CryptographicException("Неверный пароль файла или файл повреждён.");
             }
             using (Aes aes = Aes.Create())
             {
@@ -83,12 +81,9 @@ namespace GaldaRex
 
         private static byte[] DeriveKeys(string password, byte[] salt, out byte[] macKey)
         {
-            using (var pbkdf2 = new Rfc2898DeriveBytes(password ?? "", salt, Iterations, HashAlgorithmName.SHA256))
-            {
-                byte[] keys = pbkdf2.GetBytes(64);
-                macKey = keys.Skip(32).ToArray();
-                return keys.Take(32).ToArray();
-            }
+            byte[] keys = SecurityStore.Pbkdf2(password, salt, Iterations, 64);
+            macKey = keys.Skip(32).ToArray();
+            return keys.Take(32).ToArray();
         }
     }
 }

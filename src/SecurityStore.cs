@@ -51,7 +51,7 @@ namespace GaldaRex
         {
             byte[] salt = new byte[16];
             using (var random = RandomNumberGenerator.Create()) random.GetBytes(salt);
-            config.PasswordHash = Iterations + ":" + Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(Hash(password, salt, Iterations));
+            config.PasswordHash = Iterations + ":" + Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(Pbkdf2(password, salt, Iterations, 32));
         }
 
         public static bool VerifyPassword(AppConfig config, string password)
@@ -59,17 +59,26 @@ namespace GaldaRex
             string[] parts = (config.PasswordHash ?? "").Split(':');
             int iterations;
             if (parts.Length != 3 || !int.TryParse(parts[0], out iterations) || iterations <= 0) return false;
-            byte[] expected = Convert.FromBase64String(parts[2]);
-            byte[] actual = Hash(password, Convert.FromBase64String(parts[1]), iterations);
+            return SameBytes(Convert.FromBase64String(parts[2]), Pbkdf2(password, Convert.FromBase64String(parts[1]), iterations, 32));
+        }
+
+        /// <summary>
+        /// PBKDF2-SHA256; ProfilePackageService derives its file keys with it too.
+        /// </summary>
+        internal static byte[] Pbkdf2(string password, byte[] salt, int iterations, int length)
+        {
+            using (var pbkdf2 = new Rfc2898DeriveBytes(password ?? "", salt, iterations, HashAlgorithmName.SHA256))
+                return pbkdf2.GetBytes(length);
+        }
+
+        /// <summary>
+        /// Compares in a time that does not depend on where the bytes differ.
+        /// </summary>
+        internal static bool SameBytes(byte[] expected, byte[] actual)
+        {
             int difference = expected.Length ^ actual.Length;
             for (int i = 0; i < Math.Min(expected.Length, actual.Length); i++) difference |= expected[i] ^ actual[i];
             return difference == 0;
-        }
-
-        private static byte[] Hash(string password, byte[] salt, int iterations)
-        {
-            using (var pbkdf2 = new Rfc2898DeriveBytes(password ?? "", salt, iterations, HashAlgorithmName.SHA256))
-                return pbkdf2.GetBytes(32);
         }
     }
 }

@@ -22,24 +22,28 @@ typedef struct {
 
 enum { TARGET, TYPE, FLAGS, PERSIST, USER, COMMENT, ALIAS, BLOB };
 
-static int find(stub_row *rows, int count, const char *target, uint32_t type)
+/* Opens credentials.txt locked, with room for one more entry, and finds the entry of that target
+ * and type (-1 when there is none). */
+static FILE *open_at(const wchar16 *targetName, uint32_t type, char *target, stub_row **rows, int *count, int *index)
 {
-    for (int i = 0; i < count; i++)
-        if (same_name(rows[i][TARGET], target) && (uint32_t)atoi(rows[i][TYPE]) == type) return i;
-    return -1;
+    *rows = malloc(sizeof(stub_row) * (MAX_ENTRIES + 1));
+    FILE *file = stub_open("credentials.txt", *rows, count);
+    to_utf8(targetName, target, FIELD_SIZE);
+    *index = -1;
+    for (int i = 0; file && i < *count; i++)
+        if (same_name((*rows)[i][TARGET], target) && (uint32_t)atoi((*rows)[i][TYPE]) == type) *index = i;
+    return file;
 }
 
 int CredWrite(CREDENTIALW *credential, uint32_t flags)
 {
     int count, i;
     char target[FIELD_SIZE];
+    stub_row *rows;
     (void)flags;
     if (!credential || !credential->TargetName || credential->CredentialBlobSize * 2 >= FIELD_SIZE) { errno = ERROR_INVALID_PARAMETER; return 0; }
-    stub_row *rows = malloc(sizeof(stub_row) * (MAX_ENTRIES + 1));
-    FILE *file = stub_open("credentials.txt", rows, &count);
+    FILE *file = open_at(credential->TargetName, credential->Type, target, &rows, &count, &i);
     if (!file) { free(rows); errno = ERROR_INVALID_PARAMETER; return 0; }
-    to_utf8(credential->TargetName, target, sizeof target);
-    i = find(rows, count, target, credential->Type);
     if (i < 0) i = count++;
     memset(rows[i], 0, sizeof(stub_row));
     snprintf(rows[i][TARGET], FIELD_SIZE, "%s", target);
@@ -60,12 +64,10 @@ int CredRead(const wchar16 *targetName, uint32_t type, uint32_t flags, CREDENTIA
 {
     int count, i;
     char target[FIELD_SIZE];
+    stub_row *rows;
     (void)flags;
     *credential = NULL;
-    stub_row *rows = malloc(sizeof(stub_row) * MAX_ENTRIES);
-    FILE *file = stub_open("credentials.txt", rows, &count);
-    to_utf8(targetName, target, sizeof target);
-    i = file ? find(rows, count, target, type) : -1;
+    FILE *file = open_at(targetName, type, target, &rows, &count, &i);
     if (file) stub_close(file);
     if (i < 0) { free(rows); errno = ERROR_NOT_FOUND; return 0; }
     /* One block: the struct, then its strings and the blob, all freed by CredFree. */
@@ -91,15 +93,10 @@ int CredDelete(const wchar16 *targetName, uint32_t type, uint32_t flags)
 {
     int count, i;
     char target[FIELD_SIZE];
+    stub_row *rows;
     (void)flags;
-    stub_row *rows = malloc(sizeof(stub_row) * MAX_ENTRIES);
-    FILE *file = stub_open("credentials.txt", rows, &count);
-    to_utf8(targetName, target, sizeof target);
-    i = file ? find(rows, count, target, type) : -1;
-    if (i >= 0) {
-        memmove(rows[i], rows[i + 1], sizeof(stub_row) * (count - i - 1));
-        stub_write(file, rows, count - 1, 8);
-    }
+    FILE *file = open_at(targetName, type, target, &rows, &count, &i);
+    if (i >= 0) stub_remove(file, rows, count, i, 8);
     if (file) stub_close(file);
     free(rows);
     if (i < 0) { errno = ERROR_NOT_FOUND; return 0; }

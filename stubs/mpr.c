@@ -112,10 +112,7 @@ int WNetCancelConnection2(const wchar16 *name, int flags, int force)
     stub_row *rows = malloc(sizeof(stub_row) * MAX_ENTRIES);
     FILE *file = stub_open("connections.txt", rows, &count);
     for (int i = 0; file && i < count; i++) if (same_name(rows[i][REMOTE], remote)) found = i;
-    if (found >= 0) {
-        memmove(rows[found], rows[found + 1], sizeof(stub_row) * (count - found - 1));
-        stub_write(file, rows, count - 1, 2);
-    }
+    if (found >= 0) stub_remove(file, rows, count, found, 2);
     if (file) stub_close(file);
     free(rows);
     return found < 0 ? ERROR_NOT_CONNECTED : NO_ERROR;

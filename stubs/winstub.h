@@ -98,6 +98,12 @@ static void stub_write(FILE *file, stub_row *rows, int count, int fields)
     fflush(file);
 }
 
+static void stub_remove(FILE *file, stub_row *rows, int count, int index, int fields)
+{
+    memmove(rows[index], rows[index + 1], sizeof(stub_row) * (count - index - 1));
+    stub_write(file, rows, count - 1, fields);
+}
+
 static void stub_close(FILE *file)
 {
     flock(fileno(file), LOCK_UN);
