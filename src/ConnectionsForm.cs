@@ -447,6 +447,7 @@ namespace GaldaRex
             }
             Enabled = false;
             UseWaitCursor = true;
+            string oldHash = _config.PasswordHash;
             try
             {
                 // The new password is set on a worker thread. The store is then saved back on the
@@ -454,6 +455,12 @@ namespace GaldaRex
                 await Task.Run(() => SecurityStore.SetPassword(_config, newPassword));
                 _store.Save(_config);
                 MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Пароль администратора изменён."), PelmeVia.Licensing.LanguageManager.T("Готово"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+            catch (Exception ex)
+            {
+                // The old password stays, so a later save does not store the new one unannounced.
+                _config.PasswordHash = oldHash;
+                MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Не удалось сменить пароль.\r\n\r\n" + ex.Message), PelmeVia.Licensing.LanguageManager.T("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {

@@ -55,6 +55,8 @@ namespace PelmeVia.Licensing
             { "Подключение не выполнено.", "The connection failed." },
             { "Ошибка подключения.", "Connection error." },
             { "Пароль администратора изменён.", "The administrator password has been changed." },
+            { "Не удалось сменить пароль.", "Could not change the password." },
+            { "Не удалось создать пароль администратора.", "Could not create the administrator password." },
             { "Новое подключение", "New connection" },
             { "Изменение подключения", "Edit connection" },
             { "Название:", "Name:" },

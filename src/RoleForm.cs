@@ -68,9 +68,19 @@ namespace GaldaRex
             {
                 if (string.IsNullOrEmpty(_config.PasswordHash))
                 {
-                    await Task.Run(() => SecurityStore.SetPassword(_config, enteredPassword));
-                    // Saving runs only after the hash has been set on _config.
-                    _store.Save(_config);
+                    try
+                    {
+                        await Task.Run(() => SecurityStore.SetPassword(_config, enteredPassword));
+                        // Saving runs only after the hash has been set on _config.
+                        _store.Save(_config);
+                    }
+                    catch (Exception ex)
+                    {
+                        // Nothing was stored, so the next attempt is a first-time setup again.
+                        _config.PasswordHash = null;
+                        MessageBox.Show(LanguageManager.Translate("Не удалось создать пароль администратора.\r\n\r\n" + ex.Message), LanguageManager.T("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
+                    }
                     MessageBox.Show(LanguageManager.Translate("Пароль администратора создан."), LanguageManager.T("Готово"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 else if (!await Task.Run(() => SecurityStore.VerifyPassword(_config, enteredPassword)))

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -34,6 +35,38 @@ namespace GaldaRex.Tests
         {
             for (int i = 0; i < 100 && StubLines(log).Length <= linesBefore; i++) System.Threading.Thread.Sleep(100);
             return StubLines(log).Last();
+        }
+
+        /// <summary>
+        /// Clicks a button of the shown form, types the password into each password dialog that
+        /// opens and closes the first message box. Returns that box's caption, or null if none came.
+        /// </summary>
+        public static string ClickAnsweringDialogs(Form form, string buttonText, string password)
+        {
+            string caption = null;
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += delegate
+                {
+                    foreach (Form open in Application.OpenForms.Cast<Form>().ToArray())
+                    {
+                        var dialog = open as GaldaRex.PasswordDialog;
+                        if (dialog != null)
+                        {
+                            Field<TextBox>(dialog, "_password").Text = password;
+                            Field<TextBox>(dialog, "_confirm").Text = password;
+                            ((Button)dialog.AcceptButton).PerformClick();
+                        }
+                        else if (open.GetType().Name == "MessageBoxForm" && caption == null) { caption = open.Text; open.Close(); }
+                    }
+                };
+                form.Show();
+                timer.Start();
+                form.Controls.OfType<Button>().Single(b => b.Text == buttonText).PerformClick();
+                for (int i = 0; i < 300 && (caption == null || !form.Enabled); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+            }
+            form.Close();
+            return caption;
         }
 
         public static string[] Credential(string target)

@@ -49,6 +49,22 @@ namespace GaldaRex.Tests
             Assert.False(SecurityStore.VerifyPassword(config, "first password"));
             Assert.True(SecurityStore.VerifyPassword(config, "second password"));
             Assert.False(SecurityStore.VerifyPassword(new AppConfig(), ""));
+
+            // With a store that cannot be written, the admin window reports the error and keeps
+            // the old password, and the first-time setup stays a setup.
+            File.Delete(StorePath);
+            Directory.CreateDirectory(StorePath);
+            try
+            {
+                using (var form = new ConnectionsForm(new SecurityStore(), config, true))
+                    Assert.Equal("Ошибка", Helpers.ClickAnsweringDialogs(form, "Сменить пароль", "third password"));
+                Assert.True(SecurityStore.VerifyPassword(config, "second password"));
+                var fresh = new AppConfig();
+                using (var form = new RoleForm(new SecurityStore(), fresh))
+                    Assert.Equal("Ошибка", Helpers.ClickAnsweringDialogs(form, "Администратор", "third password"));
+                Assert.Null(fresh.PasswordHash);
+            }
+            finally { Directory.Delete(StorePath); }
         }
 
         [Fact]
