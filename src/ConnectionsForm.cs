@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using PelmeVia.Licensing;
 
 namespace GaldaRex
 {
@@ -33,7 +34,7 @@ namespace GaldaRex
             FormBorderStyle = FormBorderStyle.Sizable;
             MinimumSize = admin ? new Size(750, 500) : new Size(680, 380);
             MaximizeBox = true;
-            PelmeVia.Licensing.WindowPlacementStore.Attach(this, admin ? "GaldaRex.Admin" : "GaldaRex.User");
+            WindowPlacementStore.Attach(this, admin ? "GaldaRex.Admin" : "GaldaRex.User");
 
             // Left is taken from the width: 850 − 155 = 695 for admins. With width 140 this leaves
             // a 15 px right margin, and the anchor keeps it when resizing.
@@ -265,11 +266,11 @@ namespace GaldaRex
             try
             {
                 await Task.Run(() => ProfilePackageService.Export(exportedProfile, password, path));
-                MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Защищённый профиль сохранён."), PelmeVia.Licensing.LanguageManager.T("Готово"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(LanguageManager.Translate("Защищённый профиль сохранён."), LanguageManager.T("Готово"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
-                MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Не удалось выгрузить профиль.\r\n\r\n" + ex.Message), PelmeVia.Licensing.LanguageManager.T("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(LanguageManager.Translate("Не удалось выгрузить профиль.\r\n\r\n" + ex.Message), LanguageManager.T("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
@@ -314,7 +315,7 @@ namespace GaldaRex
             }
             catch (Exception ex)
             {
-                MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Не удалось загрузить профиль.\r\n\r\n" + ex.Message), PelmeVia.Licensing.LanguageManager.T("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(LanguageManager.Translate("Не удалось загрузить профиль.\r\n\r\n" + ex.Message), LanguageManager.T("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
@@ -412,7 +413,7 @@ namespace GaldaRex
             }
             if (!resourceOpened && failure != null)
             {
-                MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Подключение не выполнено.\r\n\r\n" + failure.Message), PelmeVia.Licensing.LanguageManager.T("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(LanguageManager.Translate("Подключение не выполнено.\r\n\r\n" + failure.Message), LanguageManager.T("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 _status.Text = "Ошибка подключения.";
             }
             // A successful connection closes the form with OK. SetBusy(false) is reached only when
@@ -454,13 +455,13 @@ namespace GaldaRex
                 // UI thread.
                 await Task.Run(() => SecurityStore.SetPassword(_config, newPassword));
                 _store.Save(_config);
-                MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Пароль администратора изменён."), PelmeVia.Licensing.LanguageManager.T("Готово"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(LanguageManager.Translate("Пароль администратора изменён."), LanguageManager.T("Готово"), MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex)
             {
                 // The old password stays, so a later save does not store the new one unannounced.
                 _config.PasswordHash = oldHash;
-                MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Не удалось сменить пароль.\r\n\r\n" + ex.Message), PelmeVia.Licensing.LanguageManager.T("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(LanguageManager.Translate("Не удалось сменить пароль.\r\n\r\n" + ex.Message), LanguageManager.T("Ошибка"), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {

@@ -9,8 +9,8 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using PelmeVia.Licensing;
 namespace GaldaRex
 {
 	/// <summary>
@@ -112,7 +112,7 @@ namespace GaldaRex
 		{
 			// Ждём завершения и отключения RdpClient. Учётные данные восстанавливаются
 			// без каких-либо пользовательских данных в командной строке.
-			System.Threading.Thread.Sleep(20000);
+			Thread.Sleep(20000);
 			DeleteCredential(RdpTarget(host));
 			DeleteCredential(RdpTarget(host + ":" + port));
 			RestoreCredentialBackup(backupPath);
@@ -222,7 +222,7 @@ namespace GaldaRex
 				if (result != 0 && result != 2250)
 					throw new Win32Exception(result, "Не удалось отключить прежнее SMB-подключение.");
 			}
-			System.Threading.Thread.Sleep(300);
+			Thread.Sleep(300);
 		}
 
 		private static bool IsSameServer(string path, string server)
@@ -334,7 +334,7 @@ namespace GaldaRex
 			}
 			// CurrentUser scope means only the same Windows user can decrypt the file. The
 			// plaintext and the blobs are zeroed right after.
-			byte[] encrypted = System.Security.Cryptography.ProtectedData.Protect(plain, BackupEntropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+			byte[] encrypted = ProtectedData.Protect(plain, BackupEntropy, DataProtectionScope.CurrentUser);
 			Array.Clear(plain, 0, plain.Length);
 			foreach (CredentialSnapshot snapshot in snapshots) snapshot.Clear();
 			string folder = BackupFolder();
@@ -379,7 +379,7 @@ namespace GaldaRex
 		private static List<CredentialSnapshot> ReadCredentialBackup(string path)
 		{
 			byte[] encrypted = File.ReadAllBytes(path);
-			byte[] plain = System.Security.Cryptography.ProtectedData.Unprotect(encrypted, BackupEntropy, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+			byte[] plain = ProtectedData.Unprotect(encrypted, BackupEntropy, DataProtectionScope.CurrentUser);
 			try
 			{
 				List<CredentialSnapshot> snapshots = new List<CredentialSnapshot>();
@@ -586,19 +586,19 @@ namespace GaldaRex
 		public static Label Label(string text, int x, int y, int width)
 		{
 			// Top is offset by 4 so the text lines up with a TextBox placed at the same y.
-			return new Label { Text = PelmeVia.Licensing.LanguageManager.T(text), Left = x, Top = y + 4, Width = width, AutoSize = false };
+			return new Label { Text = LanguageManager.T(text), Left = x, Top = y + 4, Width = width, AutoSize = false };
 		}
 
 		public static Button Button(string text, int x, int y, int width, EventHandler click)
 		{
-			Button button = new Button { Text = PelmeVia.Licensing.LanguageManager.T(text), Left = x, Top = y, Width = width, Height = 32 };
+			Button button = new Button { Text = LanguageManager.T(text), Left = x, Top = y, Width = width, Height = 32 };
 			if (click != null) button.Click += click;
 			return button;
 		}
 
 		public static void Style(Form form)
 		{
-			form.Font = new System.Drawing.Font("Segoe UI", 9F);
+			form.Font = new Font("Segoe UI", 9F);
 			form.StartPosition = FormStartPosition.CenterScreen;
 			form.FormBorderStyle = FormBorderStyle.FixedDialog;
 			form.MaximizeBox = false;
@@ -645,11 +645,11 @@ namespace GaldaRex
 
 		private void OnOk(object sender, EventArgs e)
 		{
-			if (string.IsNullOrEmpty(_password.Text)) { MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Введите пароль.")); return; }
+			if (string.IsNullOrEmpty(_password.Text)) { MessageBox.Show(LanguageManager.Translate("Введите пароль.")); return; }
 			// The 10-character minimum and the confirmation apply only at setup; login accepts any
 			// non-empty password.
-			if (_setup && _password.Text.Length < 10) { MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Пароль должен содержать не менее 10 символов.")); return; }
-			if (_setup && _password.Text != _confirm.Text) { MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Пароли не совпадают.")); return; }
+			if (_setup && _password.Text.Length < 10) { MessageBox.Show(LanguageManager.Translate("Пароль должен содержать не менее 10 символов.")); return; }
+			if (_setup && _password.Text != _confirm.Text) { MessageBox.Show(LanguageManager.Translate("Пароли не совпадают.")); return; }
 			DialogResult = DialogResult.OK;
 		}
 	}
@@ -699,10 +699,10 @@ namespace GaldaRex
 		private void OnOk(object sender, EventArgs e)
 		{
 			// The 200-character limit is checked after trimming.
-			if (_export && (string.IsNullOrWhiteSpace(_profileName.Text) || _profileName.Text.Trim().Length > 200)) { MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Введите имя профиля длиной до 200 символов.")); return; }
-			if (string.IsNullOrEmpty(_password.Text)) { MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Введите пароль файла профиля.")); return; }
-			if (_export && _password.Text.Length < 10) { MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Пароль файла должен содержать не менее 10 символов.")); return; }
-			if (_export && _password.Text != _confirm.Text) { MessageBox.Show(PelmeVia.Licensing.LanguageManager.Translate("Пароли не совпадают.")); return; }
+			if (_export && (string.IsNullOrWhiteSpace(_profileName.Text) || _profileName.Text.Trim().Length > 200)) { MessageBox.Show(LanguageManager.Translate("Введите имя профиля длиной до 200 символов.")); return; }
+			if (string.IsNullOrEmpty(_password.Text)) { MessageBox.Show(LanguageManager.Translate("Введите пароль файла профиля.")); return; }
+			if (_export && _password.Text.Length < 10) { MessageBox.Show(LanguageManager.Translate("Пароль файла должен содержать не менее 10 символов.")); return; }
+			if (_export && _password.Text != _confirm.Text) { MessageBox.Show(LanguageManager.Translate("Пароли не совпадают.")); return; }
 			DialogResult = DialogResult.OK;
 		}
 	}
