@@ -137,8 +137,8 @@ namespace GaldaRex
             {
                 // This waits at most timeoutMs, and the client is disposed whether or not the
                 // connect finished.
-                var async = client.BeginConnect(host, port, null, null);
-                async.AsyncWaitHandle.WaitOne(timeoutMs);
+                var pending = client.BeginConnect(host, port, null, null);
+                pending.AsyncWaitHandle.WaitOne(timeoutMs);
             }
         }
 

@@ -41,9 +41,9 @@ namespace GaldaRex
         private void OnUser(object sender, EventArgs e)
         {
             DialogResult result;
-            using (var settings = new ConnectionsForm(_store, _config, false))
+            using (var connections = new ConnectionsForm(_store, _config, false))
             {
-                result = settings.ShowDialog(this);
+                result = connections.ShowDialog(this);
             }
             // OK from the connections form ends the app window. Otherwise the config is reloaded
             // so later dialogs see anything that form saved.
