@@ -62,11 +62,36 @@ namespace GaldaRex.Tests
                 };
                 form.Show();
                 timer.Start();
-                form.Controls.OfType<Button>().Single(b => b.Text == buttonText).PerformClick();
-                for (int i = 0; i < 300 && (caption == null || !form.Enabled); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                // As under Application.Run, the handler's awaits come back to this thread's message
+                // loop. Without this, the test runner's context or the one that creating a dialog
+                // installs would send them to another thread, which never runs them.
+                var runnerContext = System.Threading.SynchronizationContext.Current;
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                System.Threading.SynchronizationContext.SetSynchronizationContext(new FormContext(form));
+                try
+                {
+                    form.Controls.OfType<Button>().Single(b => b.Text == buttonText).PerformClick();
+                    for (int i = 0; i < 300 && (caption == null || !form.Enabled); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                }
+                finally
+                {
+                    System.Threading.SynchronizationContext.SetSynchronizationContext(runnerContext);
+                    WindowsFormsSynchronizationContext.AutoInstall = true;
+                }
             }
             form.Close();
             return caption;
+        }
+
+        /// <summary>
+        /// Posts to the form's thread. Mono's WindowsFormsSynchronizationContext posts to the thread
+        /// that first used Windows Forms, which under the test runner need not be this test's.
+        /// </summary>
+        private sealed class FormContext : System.Threading.SynchronizationContext
+        {
+            private readonly Control _form;
+            public FormContext(Control form) { _form = form; }
+            public override void Post(System.Threading.SendOrPostCallback callback, object state) { _form.BeginInvoke(callback, new[] { state }); }
         }
 
         public static string[] Credential(string target)
