@@ -66,6 +66,7 @@ namespace GaldaRex.Tests
                 // loop. Without this, the test runner's context or the one that creating a dialog
                 // installs would send them to another thread, which never runs them.
                 var runnerContext = System.Threading.SynchronizationContext.Current;
+                bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
                 WindowsFormsSynchronizationContext.AutoInstall = false;
                 System.Threading.SynchronizationContext.SetSynchronizationContext(new FormContext(form));
                 try
@@ -76,7 +77,7 @@ namespace GaldaRex.Tests
                 finally
                 {
                     System.Threading.SynchronizationContext.SetSynchronizationContext(runnerContext);
-                    WindowsFormsSynchronizationContext.AutoInstall = true;
+                    WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
                 }
             }
             form.Close();
